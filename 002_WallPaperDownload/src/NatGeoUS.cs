@@ -202,6 +202,8 @@ namespace WallPaper.Download
                                     }
                                 }
                             }
+                            if (bURL)
+                                break;
                         }
                     }
                 }
@@ -209,19 +211,9 @@ namespace WallPaper.Download
             if (bURL)
                 return bURL;
             
-            // The recursion skips a level: it descends into grandchildren, so a direct child of
-            // the node is never tested itself, only its children are.
             foreach (HtmlNode node in navNode.ChildNodes)
             {
-                if (node.HasChildNodes)
-                {
-                    foreach (HtmlNode node1 in node.ChildNodes)
-                    {
-                        bURL = FoundImageURLInHtmlNode(node1, out strImageURL);
-                        if (bURL)
-                            break;
-                    }
-                }
+                bURL = FoundImageURLInHtmlNode(node, out strImageURL);
                 if (bURL)
                     break;
             }
