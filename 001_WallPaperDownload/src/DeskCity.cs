@@ -184,7 +184,7 @@ namespace WallPaper.Download
 
             // The response is opened before the size check because the check needs Content-Length;
             // it is closed afterwards whether or not the body is read.
-            HttpWebResponse httpResponse = (HttpWebResponse)((HttpWebRequest)httpRequest).GetResponse();
+            using HttpWebResponse httpResponse = (HttpWebResponse)((HttpWebRequest)httpRequest).GetResponse();
             long lLenths = httpResponse.ContentLength;
 
             bool bUpToDate = false;
@@ -204,9 +204,9 @@ namespace WallPaper.Download
             {
                 m_host.OnProgressChanged(string.Format("正在下载图片({0}/{1})", 0, lLenths));
 
-                System.IO.Stream ss = httpResponse.GetResponseStream();
+                using System.IO.Stream ss = httpResponse.GetResponseStream();
                 // FileMode.Create truncates any older file of a different size before writing.
-                System.IO.Stream tt = new System.IO.FileStream(strResultFile, System.IO.FileMode.Create);
+                using System.IO.Stream tt = new System.IO.FileStream(strResultFile, System.IO.FileMode.Create);
                 long lSum = 0;
                 byte[] btBuffer = new byte[1024];
                 int i = ss.Read(btBuffer, 0, btBuffer.Length);

@@ -227,7 +227,8 @@ namespace WallPaper.Download
             string strFilename;
             strFilename = strImageURL.Substring(strImageURL.LastIndexOf("/") + 1
                 , strImageURL.Length - strImageURL.LastIndexOf("/") - 1);
-            strResultFile = System.IO.Path.Combine(strDownloadedImagePath, strFilename);
+            // 只取链接最后一段的文件名（含反斜杠或盘符时也一样），图片只存入下载目录
+            strResultFile = System.IO.Path.Combine(strDownloadedImagePath, System.IO.Path.GetFileName(strFilename.Replace('\\', '/')));
 
             // 打开网络连接
             HttpWebRequest request;
@@ -245,6 +246,7 @@ namespace WallPaper.Download
                 if (file_info.Length == imagesize)
                 {
                     m_host.OnProgressChanged("图片已存在，无须更新");
+                    result.Close();
                     return true;
                 }
             }
@@ -253,10 +255,10 @@ namespace WallPaper.Download
             m_host.OnProgressChanged(string.Format("正在下载图片({0}/{1})", (0), imagesize));
             // Progress is reported after every 1024-byte block, in whole kilobytes rounded down,
             // so 3000 of 5000 bytes shows "2K/4K".
-            Stream readstream = result.GetResponseStream();
+            using Stream readstream = result.GetResponseStream();
 
             // 将图片数据写入本地磁盘，作为壁纸的缓存
-            Stream writestream = new FileStream(strResultFile, FileMode.Create);
+            using Stream writestream = new FileStream(strResultFile, FileMode.Create);
             long downloadedsize = 0;
 
             byte[] bbuff = new byte[1024];
@@ -277,6 +279,7 @@ namespace WallPaper.Download
             // by OnImagePreviewChanged.
             writestream.Close();
             readstream.Close();
+            result.Close();
             return true;
         }
 
