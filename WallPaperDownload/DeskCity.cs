@@ -86,9 +86,7 @@ namespace WallPaper.Download
 
                 // ParseImageInfo only ever returns true; a parse failure surfaces as an exception,
                 // not as false.
-                bool bParseImageInfo = ParseImageInfo(strPage, ref strTitle, ref strImageURL, ref strPublicationTime, ref strReferer);
-
-                if (bParseImageInfo)
+                if (ParseImageInfo(strPage, ref strTitle, ref strImageURL, ref strPublicationTime, ref strReferer))
                 {
                     m_host.OnImageInfoChanged(strTitle, strPublicationTime, "");
 
@@ -166,10 +164,9 @@ namespace WallPaper.Download
             
             if (nlen > 0)
             {
-                string temp = uri1.Segments[nlen - 1];
                 // Prefixing the last URL segment keeps the server's extension, for example
                 // 2013-01-01_a.jpg.
-                nameOfImageFile = strFileName + "_" + temp;
+                nameOfImageFile = strFileName + "_" + uri1.Segments[nlen - 1];
             }
             else
             {
@@ -184,7 +181,7 @@ namespace WallPaper.Download
 
             // The response is opened before the size check because the check needs Content-Length;
             // it is closed afterwards whether or not the body is read.
-            using HttpWebResponse httpResponse = (HttpWebResponse)((HttpWebRequest)httpRequest).GetResponse();
+            using HttpWebResponse httpResponse = (HttpWebResponse)httpRequest.GetResponse();
             long lLenths = httpResponse.ContentLength;
 
             bool bUpToDate = false;

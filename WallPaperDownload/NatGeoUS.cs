@@ -132,7 +132,7 @@ namespace WallPaper.Download
             HtmlDocument htmlDoc = new HtmlDocument();
             // 解析出图像发布时间与标题
             htmlDoc.LoadHtml(description);
-            HtmlNode container = htmlDoc.GetElementbyId("caption") as HtmlNode;
+            HtmlNode container = htmlDoc.GetElementbyId("caption");
             if (container != null)
             {
                 // Only direct children of the caption element are checked, and the first match of
@@ -162,7 +162,7 @@ namespace WallPaper.Download
                 }
             }
             // 解析出图像URL路径
-            container = htmlDoc.GetElementbyId("content_mainA") as HtmlNode;
+            container = htmlDoc.GetElementbyId("content_mainA");
             bool bURL = false;
             if (container != null)
             {
