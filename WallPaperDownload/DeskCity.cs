@@ -123,20 +123,20 @@ namespace WallPaper.Download
             //Get the root node of the page DOM
             HtmlNode node = doc.DocumentNode;
 
-            // Fixed XPath into the daily page; if the layout changes, node2 is null and the next
-            // line throws, which StartDownload turns into a download error.
-            HtmlNode node2 = node.SelectSingleNode(@"//html[1]/body[1]/div[1]/div[2]/div[2]");
+            // Fixed XPath into the daily page; if the layout changes, dailyNode is null and the
+            // next line throws, which StartDownload turns into a download error.
+            HtmlNode dailyNode = node.SelectSingleNode(@"//html[1]/body[1]/div[1]/div[2]/div[2]");
 
-            HtmlNode node3 = node2.SelectSingleNode("h1[1]");
-            string strTempInfo = node3.InnerText;
+            HtmlNode headingNode = dailyNode.SelectSingleNode("h1[1]");
+            string strTempInfo = headingNode.InnerText;
             // The page heading must hold at least 13 characters; the 10 after the first 3 become
             // the publication time, which also prefixes the saved file name, so a shorter heading
             // throws and the caller reports a download error.
             strPublicationTime = strTempInfo.Substring(3, 10);
 
-            HtmlNode node4 = node2.SelectSingleNode("div[1]/div[2]/ul[1]/li[1]/a");
+            HtmlNode linkNode = dailyNode.SelectSingleNode("div[1]/div[2]/ul[1]/li[1]/a");
             
-            strTempInfo = node4.Attributes["href"].Value;
+            strTempInfo = linkNode.Attributes["href"].Value;
             // The href and src values are joined to the site root, so they are expected to be
             // site-relative paths starting with a slash.
             string strImagePageURL = strSiteRoot + strTempInfo;
@@ -158,15 +158,15 @@ namespace WallPaper.Download
 
         private bool DownloadImageFile2(string strImageURL, string strRerferer,string strDownloadedImagePath, string strFileName, ref string strResultFile)
         {
-            Uri uri1 = new Uri(strImageURL);
-            int nlen = uri1.Segments.Length;
+            Uri uri = new Uri(strImageURL);
+            int nlen = uri.Segments.Length;
             string nameOfImageFile = "";
             
             if (nlen > 0)
             {
                 // Prefixing the last URL segment keeps the server's extension, for example
                 // 2013-01-01_a.jpg.
-                nameOfImageFile = strFileName + "_" + uri1.Segments[nlen - 1];
+                nameOfImageFile = strFileName + "_" + uri.Segments[nlen - 1];
             }
             else
             {
@@ -201,24 +201,24 @@ namespace WallPaper.Download
             {
                 m_host.OnProgressChanged(string.Format("正在下载图片({0}/{1})", 0, lLenths));
 
-                using System.IO.Stream ss = httpResponse.GetResponseStream();
+                using System.IO.Stream readstream = httpResponse.GetResponseStream();
                 // FileMode.Create truncates any older file of a different size before writing.
-                using System.IO.Stream tt = new System.IO.FileStream(strResultFile, System.IO.FileMode.Create);
+                using System.IO.Stream writestream = new System.IO.FileStream(strResultFile, System.IO.FileMode.Create);
                 long lSum = 0;
                 byte[] btBuffer = new byte[1024];
-                int i = ss.Read(btBuffer, 0, btBuffer.Length);
+                int i = readstream.Read(btBuffer, 0, btBuffer.Length);
                 while (i > 0)
                 {
                     lSum = i + lSum;
-                    tt.Write(btBuffer, 0, i);
+                    writestream.Write(btBuffer, 0, i);
                     // Progress is reported after each 1024-byte block in whole kilobytes, so 1500
                     // of 3000 bytes shows as 1K/2K.
                     m_host.OnProgressChanged(string.Format("正在下载图片({0}K/{1}K)", lSum / 1024, lLenths / 1024));
-                    i = ss.Read(btBuffer, 0, btBuffer.Length);
+                    i = readstream.Read(btBuffer, 0, btBuffer.Length);
                 }
 
-                tt.Close();
-                ss.Close();
+                writestream.Close();
+                readstream.Close();
             }
             httpResponse.Close();
             return true;

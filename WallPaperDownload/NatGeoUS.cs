@@ -124,7 +124,7 @@ namespace WallPaper.Download
         /// </summary>
         private bool ParseImageInfo2(string description, out string strTitle, out string strImageURL, out string strPublicationTime)
         {
-            bool bPri = false;
+            bool bPubTime = false;
             bool bTitle = false;
             strTitle = "";
             strImageURL = "";
@@ -139,13 +139,13 @@ namespace WallPaper.Download
                 // each kind wins; the loop stops once both have been found.
                 foreach (HtmlNode navNode in container.ChildNodes)
                 {
-                    if (bPri == false && navNode.HasAttributes)
+                    if (bPubTime == false && navNode.HasAttributes)
                     {
                         foreach (HtmlAttribute att in navNode.Attributes)
                         {
                             if (att.Name == "class" && att.Value == "publication_time")
                             {
-                                bPri = true;
+                                bPubTime = true;
                                 strPublicationTime = navNode.InnerText;
                                 break;
                             }
@@ -157,7 +157,7 @@ namespace WallPaper.Download
                         bTitle = true;
                         strTitle = navNode.InnerText;
                     }
-                    if (bPri && bTitle)
+                    if (bPubTime && bTitle)
                         break;
                 }
             }
@@ -169,7 +169,7 @@ namespace WallPaper.Download
                 bURL = FoundImageURLInHtmlNode(container, out strImageURL);
             }
 
-            return bPri && bTitle && bURL;
+            return bPubTime && bTitle && bURL;
         }
 
         /// <summary>
