@@ -4,8 +4,8 @@ using System.IO;
 namespace WallPaper.Download
 {
     /// <summary>
-    /// The start: with no arguments it lists the plug-ins; with a plug-in and a folder it runs that
-    /// plug-in's download into the folder, writing each step the plug-in reports to the console.
+    /// The console program: with no arguments it lists the plug-ins; with a plug-in and a folder it
+    /// runs that plug-in's download into the folder, writing each step the plug-in reports.
     /// </summary>
     public class Program
     {
@@ -41,7 +41,7 @@ namespace WallPaper.Download
     }
 
     /// <summary>
-    /// The start's host: one console line for each call a plug-in makes.
+    /// The console program's host: one line for each call a plug-in makes.
     /// </summary>
     class ConsoleHost : IHost
     {

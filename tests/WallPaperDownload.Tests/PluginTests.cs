@@ -68,7 +68,7 @@ namespace WallPaper.Download.Tests
         }
 
         [Fact]
-        public void StartListsBothPluginsAndInitNeedsAHost()
+        public void ProgramListsBothPluginsAndInitNeedsAHost()
         {
             TextWriter console = Console.Out;
             StringWriter output = new StringWriter();
